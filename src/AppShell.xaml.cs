@@ -1,0 +1,10 @@
+namespace StarLink
+{
+    public partial class AppShell : Shell
+    {
+        public AppShell()
+        {
+            InitializeComponent();
+        }
+    }
+}
