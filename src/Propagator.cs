@@ -3,13 +3,6 @@ using System.Globalization;
 
 namespace StarLink;
 
-/// <summary>A position and the view of it from an observer.</summary>
-public record LookSample(
-    DateTime Utc,
-    double AzimuthDeg,       // clockwise from north
-    double ElevationDeg,
-    double Xkm, double Ykm, double Zkm);   // ECI position, for the shadow test
-
 /// <summary>A place on the ground the sky is seen from.</summary>
 public sealed record Observer(double LatitudeDeg, double LongitudeDeg, double AltitudeMeters);
 
