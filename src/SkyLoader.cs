@@ -196,6 +196,10 @@ public static class HttpFetch
     /// </summary>
     public static async Task<FetchResponse> GetAsync(string url, CancellationToken cancellationToken)
     {
+        // Where the feeds can't be reached, STARLINK_FEEDS names a stand-in serving them as
+        // BASE/host/path?query; unset, the real feeds are asked.
+        var feeds = Environment.GetEnvironmentVariable("STARLINK_FEEDS");
+        if (!string.IsNullOrEmpty(feeds)) url = feeds.TrimEnd('/') + "/" + url[(url.IndexOf("://") + 3)..];
         try
         {
             using var response = await Client.GetAsync(url, cancellationToken).ConfigureAwait(false);
