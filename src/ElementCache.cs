@@ -9,7 +9,7 @@ public sealed class ElementCache(
     Func<DateTime> clock,
     Func<string, CancellationToken, Task<FetchResponse>> fetch)
 {
-    public static readonly TimeSpan FreshFor = TimeSpan.FromHours(2);
+    private static readonly TimeSpan FreshFor = TimeSpan.FromHours(2);
 
     /// <summary>
     /// A saved body younger than two hours comes back without a download, unless forceRefresh.

@@ -131,7 +131,6 @@ sealed class MainLoop : SynchronizationContext, IDispatcher, IDispatcherProvider
     public IDispatcherTimer CreateTimer() => new LoopTimer(this);
     public IDispatcher GetForCurrentThread() => this;
     public override void Post(SendOrPostCallback callback, object? state) => Dispatch(() => callback(state));
-    public override void Send(SendOrPostCallback callback, object? state) => Invoke(() => callback(state));
 }
 
 /// <summary>A timer whose ticks run on the main thread.</summary>
@@ -184,10 +183,7 @@ sealed class StoredPreferences(string path) : IPreferences
             ? (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture)
             : defaultValue;
 
-    private void Save()
-    {
-        lock (_values) File.WriteAllText(path, JsonSerializer.Serialize(_values));
-    }
+    private void Save() => File.WriteAllText(path, JsonSerializer.Serialize(_values));
 }
 
 /// <summary>The app's cache and data folders, under the phone's folder.</summary>

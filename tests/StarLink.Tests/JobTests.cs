@@ -89,7 +89,7 @@ public sealed class JobTests
         var now = DateTime.UtcNow;
         var observer = Stand.ObserverWithSight(stand.WriteLaunch(now, TimeSpan.FromHours(3)), now);
 
-        var screens = stand.Phone([.. Stand.TypeLocation(observer), "tap Point me", "tap Close"]);
+        var screens = stand.Phone([.. Stand.TypeLocation(observer), "tap Point me", "wait 3", "tap Close"]);
 
         var point = screens[^2];
         Assert.StartsWith("Point me", point);
