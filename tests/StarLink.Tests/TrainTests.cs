@@ -72,8 +72,11 @@ public sealed class TrainTests
         Assert.Equal(20, TrainSearch.Representative([Satellite(30), Satellite(10), Satellite(20)]).MeanAnomalyDeg);
 
     [Fact]
-    public void An_empty_train_has_no_sights_and_no_reason() =>
-        Assert.Equal((0, EmptyReason.None), (Search([], (_, _) => 40).Sights.Count, Search([], (_, _) => 40).Reason));
+    public void An_empty_train_has_no_sights_and_no_reason()
+    {
+        var search = Search([], (_, _) => 40);
+        Assert.Equal((0, EmptyReason.None), (search.Sights.Count, search.Reason));
+    }
 
     [Theory]
     [InlineData(40, 0, false, EmptyReason.Daylight)]
