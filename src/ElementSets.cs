@@ -28,10 +28,11 @@ public static partial class ElementSets
 
     /// <summary>
     /// Before the satellites are tracked one by one, Celestrak publishes a train as one stack: a
-    /// single set, or copies that share the first one's epoch and place along the orbit.
+    /// single set, or copies that share the first one's epoch and place along the orbit (a single
+    /// set shares them with itself).
     /// </summary>
     public static bool IsStack(IReadOnlyList<OrbitalElements> elements) =>
-        elements.Count == 1 || elements.All(e =>
+        elements.All(e =>
             e.EpochUtc == elements[0].EpochUtc && e.ArgumentOfLatitudeDeg == elements[0].ArgumentOfLatitudeDeg);
 
     /// <summary>The launch part of an object's id, "2026-020" of "2026-020AJ"; null when it has none.</summary>
