@@ -9,6 +9,7 @@ using System.Reflection;
 using System.Text.Json;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
+using Microsoft.Maui.Controls.Internals;
 using Microsoft.Maui.Devices;
 using Microsoft.Maui.Devices.Sensors;
 using Microsoft.Maui.Dispatching;
@@ -25,7 +26,8 @@ var display = new Display();
 SetService(typeof(Preferences), "SetDefault", new StoredPreferences(Path.Combine(folder, "preferences.json")));
 SetService(typeof(FileSystem), "SetCurrent", new Folders(folder));
 SetService(typeof(DeviceDisplay), "SetCurrent", display);
-SetService(typeof(Compass), "SetDefault", new NoCompass());
+var compass = new TurnedCompass();
+SetService(typeof(Compass), "SetDefault", compass);
 
 // The app, joined as the platform joins it: host, application, window, then the shell's page.
 Shell shell = null!;
@@ -33,8 +35,13 @@ loop.Invoke(() =>
 {
     var mauiApp = StarLink.MauiProgram.CreateMauiApp();
     var application = mauiApp.Services.GetRequiredService<IApplication>();
+    // A page hands its alerts on only once a platform has marked it enabled, as it shows it.
+    ((Application)application).PageAppearing += (_, page) => page.IsPlatformEnabled = true;
     var window = (Window)application.CreateWindow(null);
-    window.Handler = new WindowHandler(new MauiContext(mauiApp.Services));
+    window.Handler = new WindowHandler(new MauiContext(new AlertServices(mauiApp.Services)));
+    // The platform subscribes the window's alert manager when its page gets a handler.
+    var alerts = typeof(Window).GetProperty("AlertManager", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(window)!;
+    alerts.GetType().GetMethod("Subscribe")!.Invoke(alerts, null);
     shell = (Shell)window.Page!;
     ((IShellContentController)shell.CurrentItem.CurrentItem.CurrentItem).GetOrCreateContent();
 });
@@ -50,8 +57,11 @@ while (Console.ReadLine() is { } line)
         case "tap" when words.Length > 1:
             loop.Invoke(() => Screen.Tap(shell.CurrentPage, string.Join(' ', words[1..])));
             break;
-        case "set" when words.Length > 2 && int.TryParse(words[1], out var number):
-            loop.Invoke(() => Screen.Set(shell.CurrentPage, number, words[2]));
+        case "set" when words.Length > 1 && int.TryParse(words[1], out var number):
+            loop.Invoke(() => Screen.Set(shell.CurrentPage, number, words.Length > 2 ? words[2] : ""));
+            break;
+        case "face" when words.Length > 1 && double.TryParse(words[1], CultureInfo.InvariantCulture, out var heading):
+            loop.Invoke(() => compass.Face(heading));
             break;
         case "wait" when words.Length > 1 && double.TryParse(words[1], CultureInfo.InvariantCulture, out var seconds):
             Thread.Sleep(TimeSpan.FromSeconds(seconds));
@@ -59,7 +69,7 @@ while (Console.ReadLine() is { } line)
         case "show":
             break;
         default:
-            Console.WriteLine("Commands: tap TEXT, set N VALUE, show, wait SECONDS, quit");
+            Console.WriteLine("Commands: tap TEXT, set N VALUE, face DEGREES, show, wait SECONDS, quit");
             continue;
     }
     Screen.Print(loop, shell, display);
@@ -203,15 +213,66 @@ sealed class Display : IDeviceDisplay
     public event EventHandler<DisplayInfoChangedEventArgs>? MainDisplayInfoChanged { add { } remove { } }
 }
 
-/// <summary>A phone with no compass sensor.</summary>
-sealed class NoCompass : ICompass
+/// <summary>
+/// The phone's compass: none until the phone is first turned to face a heading, then one that
+/// reports each heading it is turned to while it is monitoring.
+/// </summary>
+sealed class TurnedCompass : ICompass
 {
-    public bool IsSupported => false;
-    public bool IsMonitoring => false;
-    public void Start(SensorSpeed sensorSpeed) => throw new FeatureNotSupportedException();
-    public void Start(SensorSpeed sensorSpeed, bool applyLowPassFilter) => throw new FeatureNotSupportedException();
-    public void Stop() => throw new FeatureNotSupportedException();
-    public event EventHandler<CompassChangedEventArgs>? ReadingChanged { add { } remove { } }
+    private double? _heading;
+
+    public bool IsSupported => _heading is not null;
+    public bool IsMonitoring { get; private set; }
+    public event EventHandler<CompassChangedEventArgs>? ReadingChanged;
+
+    public void Start(SensorSpeed sensorSpeed) => Start(sensorSpeed, false);
+
+    public void Start(SensorSpeed sensorSpeed, bool applyLowPassFilter)
+    {
+        if (_heading is not { } heading) throw new FeatureNotSupportedException();
+        IsMonitoring = true;
+        Report(heading);
+    }
+
+    public void Stop() => IsMonitoring = false;
+
+    /// <summary>Turns the phone to face a magnetic heading, in degrees.</summary>
+    public void Face(double heading)
+    {
+        _heading = heading;
+        if (IsMonitoring) Report(heading);
+    }
+
+    private void Report(double heading) =>
+        ReadingChanged?.Invoke(this, new CompassChangedEventArgs(new CompassData(heading)));
+}
+
+/// <summary>
+/// The app's services as the platform's context gives them, with the one a platform adds to show
+/// an alert: here it prints the alert as a screen of its own and answers it with its first button.
+/// </summary>
+sealed class AlertServices(IServiceProvider services) : IKeyedServiceProvider
+{
+    // The key under which MAUI's alert manager asks for a way to show an alert.
+    private const string DisplayAlert = "Microsoft.Maui.Controls.DisplayAlert";
+
+    public object? GetService(Type serviceType) => services.GetService(serviceType);
+
+    public object? GetKeyedService(Type serviceType, object? serviceKey) =>
+        serviceKey is DisplayAlert && serviceType == typeof(Func<Page, AlertArguments, Task<bool>>)
+            ? (Func<Page, AlertArguments, Task<bool>>)Show
+            : ((IKeyedServiceProvider)services).GetKeyedService(serviceType, serviceKey);
+
+    public object GetRequiredKeyedService(Type serviceType, object? serviceKey) =>
+        GetKeyedService(serviceType, serviceKey) ?? throw new InvalidOperationException($"No service {serviceType} under {serviceKey}.");
+
+    private static Task<bool> Show(Page page, AlertArguments alert)
+    {
+        var buttons = new[] { alert.Accept, alert.Cancel }.OfType<string>().Select(text => $"[{text}]");
+        Console.WriteLine(string.Join(Environment.NewLine, [$"==== alert: {alert.Title} ====", alert.Message, .. buttons, ""]));
+        // The first button is the accept button when there is one.
+        return Task.FromResult(alert.Accept is not null);
+    }
 }
 
 /// <summary>The window's handler: it carries only the MauiContext that the shell makes pages with.</summary>

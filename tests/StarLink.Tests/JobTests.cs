@@ -1,3 +1,6 @@
+using System.Globalization;
+using System.Text.RegularExpressions;
+
 namespace StarLink.Tests;
 
 /// <summary>One test a job, each through the pages as stubs/Phone joins them.</summary>
@@ -19,8 +22,9 @@ public sealed class JobTests
         using var stand = new Stand();
         var preferences = Path.Combine(stand.Storage, "preferences.json");
 
-        var refused = stand.Phone("tap Settings", "set 4 on", "set 5 95", "set 6 10", "tap Save").Last();
-        Assert.StartsWith("Settings", refused);
+        var refused = stand.Phone("tap Settings", "set 4 on", "set 5 95", "set 6 10", "tap Save");
+        Assert.StartsWith("alert: Location ====\nLatitude is -90 to 90. Longitude is -180 to 180.\n[OK]", refused[^2]);
+        Assert.StartsWith("Settings", refused[^1]);
         Assert.False(File.Exists(preferences));
 
         var saved = stand.Phone(Stand.TypeLocation(new Observer(47.5, 8.25, 0))).Last();
@@ -89,27 +93,39 @@ public sealed class JobTests
         var now = DateTime.UtcNow;
         var observer = Stand.ObserverWithSight(stand.WriteLaunch(now, TimeSpan.FromHours(3)), now);
 
-        var screens = stand.Phone([.. Stand.TypeLocation(observer), "tap Point me", "wait 3", "tap Close"]);
+        var screens = stand.Phone([.. Stand.TypeLocation(observer), "tap Point me", "wait 3", "tap Close",
+            "face 90", "tap Point me", "wait 3"]);
 
-        var point = screens[^2];
+        var point = screens[^5];
         Assert.StartsWith("Point me", point);
         Assert.Matches(@"Look [a-z-]+, .*\d+°", point);
         Assert.Contains("This device has no compass.", point);
         Assert.Contains("(the screen is kept on)", point);
-        Assert.StartsWith("MainPage", screens[^1]);
-        Assert.DoesNotContain("kept on", screens[^1]);
+        Assert.StartsWith("MainPage", screens[^4]);
+        Assert.DoesNotContain("kept on", screens[^4]);
+        // Facing east turns the arrow a quarter turn back, and the compass has its own caveat.
+        Assert.InRange(Angle.Wrap360(Turn(point) - Turn(screens[^1])), 87, 93);
+        Assert.Contains("The arrow uses the phone compass, which is magnetic", screens[^1]);
     }
 
     [Fact]
-    public void Countdown_tells_the_time_to_the_pass()
+    public void Countdown_tells_the_time_to_the_pass_and_reminds_once()
     {
         using var stand = new Stand();
         var now = DateTime.UtcNow;
-        var observer = Stand.ObserverWithSight(stand.WriteLaunch(now, TimeSpan.FromHours(3)), now);
+        var (node, observer) = Stand.TwilightOverhead(stand.WriteLaunch(now, TimeSpan.FromHours(3)), now);
+        stand.WriteLaunch(now, TimeSpan.FromHours(3), node);
 
-        var front = stand.Phone([.. Stand.TypeLocation(observer), "wait 16"]).Last();
+        var screens = stand.Phone(["tap Settings", "set 3 on", .. Stand.TypeLocation(observer)[1..], "wait 16"]);
 
-        Assert.Matches(@"Starts in \d+ (hour|minute)|It is up now\.", front);
+        var front = screens[^1];
+        Assert.Matches(@"Starts in \d+ minutes?\.|It is up now\.", front);
         Assert.Contains("[Point me]\n", front);
+        var reminder = Assert.Single(screens, screen => screen.StartsWith("alert: Starlink ===="));
+        Assert.Contains(front.Split('\n')[4], reminder);
     }
+
+    /// <summary>The arrow's turn on a Point me screen, in degrees.</summary>
+    private static double Turn(string screen) =>
+        double.Parse(Regex.Match(screen, @"turned (\d+)°").Groups[1].Value, CultureInfo.InvariantCulture);
 }

@@ -64,9 +64,9 @@ internal sealed class Stand : IDisposable
 
     /// <summary>
     /// A successful launch two days ago and its train, ten satellites a few tenths of a degree
-    /// apart, with orbits of the given age.
+    /// apart, with orbits of the given age and ascending node.
     /// </summary>
-    public IReadOnlyList<OrbitalElements> WriteLaunch(DateTime now, TimeSpan orbitsAge)
+    public IReadOnlyList<OrbitalElements> WriteLaunch(DateTime now, TimeSpan orbitsAge, double nodeDeg = 210.5)
     {
         var net = now.AddDays(-2).ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
         File.WriteAllText(Path.Combine(Data, "launches.json"),
@@ -74,7 +74,7 @@ internal sealed class Stand : IDisposable
         var train = Enumerable.Range(0, 10).Select(i => new OrbitalElements
         {
             Name = $"STARLINK-{31900 + i}", ObjectId = "2026-244" + (char)('A' + i), CatalogId = 67100 + i,
-            EpochUtc = now - orbitsAge, Bstar = 0.0005, InclinationDeg = 53.16, RaanDeg = 210.5,
+            EpochUtc = now - orbitsAge, Bstar = 0.0005, InclinationDeg = 53.16, RaanDeg = nodeDeg,
             Eccentricity = 0.0001, ArgPerigeeDeg = 90, MeanAnomalyDeg = 10 + 0.3 * i, MeanMotionRevPerDay = 15.75,
         }).ToList();
         Directory.CreateDirectory(Path.Combine(Data, "sup"));
@@ -97,6 +97,31 @@ internal sealed class Stand : IDisposable
             if (search.Sights.Any(sight => sight.PeakElevationDeg >= ViewingCopy.WorthElevationDeg + 5)) return observer;
         }
         throw new InvalidOperationException("No place sees this train.");
+    }
+
+    /// <summary>
+    /// The ascending node that brings the train's middle satellite overhead ten minutes from now in
+    /// twilight, the Sun 9 to 14 degrees down under it and the satellite in sunlight, and the place
+    /// under it then.
+    /// </summary>
+    public static (double NodeDeg, Observer Observer) TwilightOverhead(IReadOnlyList<OrbitalElements> train, DateTime now)
+    {
+        var peak = now.AddMinutes(10);
+        var sun = SunPosition.EquatorialOf(peak);
+        for (var node = 0.0; node < 360; node++)
+        {
+            var satellite = TrainSearch.Representative(train) with { RaanDeg = node };
+            var at = Propagator.At(satellite, new Observer(0, 0, 0), peak);
+            var radius = Math.Sqrt(at.Xkm * at.Xkm + at.Ykm * at.Ykm + at.Zkm * at.Zkm);
+            // Straight under the satellite, the Sun's altitude is its angle to the plane square to the satellite.
+            var sunDown = -Math.Asin((at.Xkm * sun.X + at.Ykm * sun.Y + at.Zkm * sun.Z) / radius) * 180 / Math.PI;
+            if (sunDown is < 9 or > 14 || EarthShadow.InUmbra(at.Xkm, at.Ykm, at.Zkm, sun)) continue;
+            var latitude = Math.Asin(at.Zkm / radius) * 180 / Math.PI;
+            var under = Enumerable.Range(-360, 720).Select(half => new Observer(latitude, half / 2.0, 0))
+                .MaxBy(place => Propagator.At(satellite, place, peak).ElevationDeg)!;
+            return (node, under);
+        }
+        throw new InvalidOperationException("No node brings this train over in twilight.");
     }
 
     public void Dispose() => _feeds.Kill(entireProcessTree: true);
