@@ -108,9 +108,10 @@ internal sealed class Stand : IDisposable
     {
         var peak = now.AddMinutes(10);
         var sun = SunPosition.EquatorialOf(peak);
+        var middle = TrainSearch.Representative(train);
         for (var node = 0.0; node < 360; node++)
         {
-            var satellite = TrainSearch.Representative(train) with { RaanDeg = node };
+            var satellite = middle with { RaanDeg = node };
             var at = Propagator.At(satellite, new Observer(0, 0, 0), peak);
             var radius = Math.Sqrt(at.Xkm * at.Xkm + at.Ykm * at.Ykm + at.Zkm * at.Zkm);
             // Straight under the satellite, the Sun's altitude is its angle to the plane square to the satellite.
