@@ -96,9 +96,11 @@ public static class ViewingCopy
     private static TrainSight? FirstWorth(LaunchWatch? watch, DateTime nowUtc, double minimumElevationDeg)
     {
         if (watch is null) return null;
-        // Keeps passes that have not yet ended, so one already in progress can still be chosen.
+        // Keeps passes that have not yet ended, so one already in progress can still be chosen,
+        // and that start at or after launch, so a pass the pre-launch stack places too early does
+        // not hide the later ones.
         return watch.Sights
-            .Where(sight => sight.EndUtc > nowUtc)
+            .Where(sight => sight.EndUtc > nowUtc && sight.StartUtc >= watch.LaunchUtc)
             .Where(sight => Worth(sight, watch.Shape, minimumElevationDeg))
             .OrderBy(sight => sight.StartUtc)
             .FirstOrDefault();

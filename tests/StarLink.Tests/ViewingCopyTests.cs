@@ -42,6 +42,9 @@ public sealed class ViewingCopyTests
         Assert.NotNull(after.Sight);
         Assert.StartsWith("Predicted from the pre-launch stack.", after.Note);
         Assert.Contains("not launched yet", after.DetailLine);
+
+        var later = Compose(null, Watch("Starlink Group 6-2", -3, sights: [Sight(2), Sight(5)]));
+        Assert.Equal(Sight(5), later.Sight);
     }
 
     [Fact]
