@@ -33,8 +33,11 @@ public static class TrainSearch
         if (satellites.Count == 0)
             throw new ArgumentException("A train needs at least one satellite.", nameof(satellites));
 
-        // Ordered along the train by where each is in its own orbit.
-        return satellites.OrderBy(satellite => satellite.ArgumentOfLatitudeDeg).ElementAt(satellites.Count / 2);
+        // Ordered along the train by where each is in its own orbit, counted from half a turn
+        // behind the first satellite, so a train that straddles 0° is not cut in two.
+        return satellites
+            .OrderBy(satellite => Angle.Wrap360(satellite.ArgumentOfLatitudeDeg - satellites[0].ArgumentOfLatitudeDeg + 180))
+            .ElementAt(satellites.Count / 2);
     }
 
     /// <summary>

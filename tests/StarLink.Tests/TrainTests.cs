@@ -68,8 +68,12 @@ public sealed class TrainTests
     }
 
     [Fact]
-    public void The_representative_is_the_middle_satellite_by_place() =>
+    public void The_representative_is_the_middle_satellite_by_place()
+    {
         Assert.Equal(20, TrainSearch.Representative([Satellite(30), Satellite(10), Satellite(20)]).MeanAnomalyDeg);
+        // Across the seam the train runs 358, 0, 2.
+        Assert.Equal(0, TrainSearch.Representative([Satellite(2), Satellite(358), Satellite(0)]).MeanAnomalyDeg);
+    }
 
     [Fact]
     public void An_empty_train_has_no_sights_and_no_reason()
