@@ -168,7 +168,11 @@ public sealed class PointPage : ContentPage
             {
                 // Each satellite is propagated off the UI thread at the same instant, so all
                 // samples compare at one time.
-                var sample = await Task.Run(() => Propagator.At(satellite, _session.Observer, now));
+                LookSample sample;
+                // A decayed satellite has no position now; it is passed over, not allowed to end
+                // the recompute for the others.
+                try { sample = await Task.Run(() => Propagator.At(satellite, _session.Observer, now)); }
+                catch (InvalidOperationException) { continue; }
                 // Strictly greater, so on a tie the earlier satellite in the list wins.
                 if (best is null || sample.ElevationDeg > best.Value.ElevationDeg)
                 {

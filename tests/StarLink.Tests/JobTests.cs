@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Text.Json;
 using System.Text.RegularExpressions;
 
 namespace StarLink.Tests;
@@ -91,7 +92,11 @@ public sealed class JobTests
     {
         using var stand = new Stand();
         var now = DateTime.UtcNow;
-        var observer = Stand.ObserverWithSight(stand.WriteLaunch(now, TimeSpan.FromHours(3)), now);
+        var train = stand.WriteLaunch(now, TimeSpan.FromHours(3));
+        var observer = Stand.ObserverWithSight(train, now);
+        // One satellite of the train has already come down.
+        File.WriteAllText(Path.Combine(stand.Data, "sup", "starlink-g10-25.json"),
+            JsonSerializer.Serialize(train.Append(train[0] with { Name = "STARLINK-DOWN", Bstar = 2 })));
 
         var screens = stand.Phone([.. Stand.TypeLocation(observer), "tap Point me", "wait 3", "tap Close",
             "face 90", "tap Point me", "wait 3"]);
