@@ -191,8 +191,8 @@ public static class HttpFetch
     }
 
     /// <summary>
-    /// Any failure but cancellation comes back as status 0 with an empty body rather than as an
-    /// exception.
+    /// Any failure but the caller's cancellation, a timeout included, comes back as status 0 with
+    /// an empty body rather than as an exception.
     /// </summary>
     public static async Task<FetchResponse> GetAsync(string url, CancellationToken cancellationToken)
     {
@@ -206,7 +206,7 @@ public static class HttpFetch
             var body = await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false);
             return new FetchResponse((int)response.StatusCode, body);
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
         {
             throw;
         }

@@ -1,3 +1,6 @@
+using System.Net;
+using System.Net.Sockets;
+
 namespace StarLink.Tests;
 
 /// <summary>Reading Celestrak's element sets, caching the feeds, and handing the sets to SGP4.</summary>
@@ -80,7 +83,7 @@ public sealed class ElementTests
     }
 
     [Fact]
-    public void A_failed_download_gives_the_saved_body_or_none()
+    public async Task A_failed_download_gives_the_saved_body_or_none()
     {
         var feed = new Feed { Answer = new(0, "") };
         Assert.Equal(new CacheRead(null, true), feed.Read());
@@ -89,6 +92,12 @@ public sealed class ElementTests
         feed.Read();
         feed.Answer = new(503, "busy");
         Assert.Equal(new CacheRead("saved", true), feed.Read(force: true));
+
+        // A feed that takes the connection and never answers has failed once the client gives up.
+        var silent = new TcpListener(IPAddress.Loopback, 0);
+        silent.Start();
+        Assert.Equal(new FetchResponse(0, ""), await HttpFetch.GetAsync($"http://{silent.LocalEndpoint}/", CancellationToken.None));
+        silent.Stop();
     }
 
     [Fact]
