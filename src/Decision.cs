@@ -52,9 +52,7 @@ public static class ViewingCopy
             return Describe(recent, today, nowUtc, zone, predicted: false);
 
         var future = FirstWorth(upcoming, nowUtc, minimumElevationDeg);
-        // A predicted pass is used only if it starts at or after launch, since the pre-launch
-        // stack's elements can place passes earlier than the satellites exist.
-        if (upcoming is not null && future is not null && future.StartUtc >= upcoming.LaunchUtc)
+        if (upcoming is not null && future is not null)
             return Describe(upcoming, future, nowUtc, zone, predicted: true);
 
         var headline = "Nothing worth going out for.";
@@ -97,8 +95,8 @@ public static class ViewingCopy
     {
         if (watch is null) return null;
         // Keeps passes that have not yet ended, so one already in progress can still be chosen,
-        // and that start at or after launch, so a pass the pre-launch stack places too early does
-        // not hide the later ones.
+        // and that start at or after launch, since the pre-launch stack's elements can place
+        // passes earlier than the satellites exist; such a pass must not hide the later ones.
         return watch.Sights
             .Where(sight => sight.EndUtc > nowUtc && sight.StartUtc >= watch.LaunchUtc)
             .Where(sight => Worth(sight, watch.Shape, minimumElevationDeg))
