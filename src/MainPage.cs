@@ -171,7 +171,7 @@ public sealed class MainPage : ContentPage
         }
         catch (Exception ex)
         {
-            // §8.15: a page that explains itself plainly, not a blank screen.
+            // A page that explains itself plainly, not a blank screen.
             _headline.Text = "Something went wrong";
             // The previous _session is kept on failure, so the countdown and Point button may
             // still reflect the older answer.
@@ -220,7 +220,7 @@ public sealed class MainPage : ContentPage
 
         _countdown.Text = ViewingCopy.Countdown(DateTime.UtcNow, sight);
 
-        // One coarse check here, using the same time the code saves (§8.19).
+        // One coarse check here, using the same time the code saves.
         if (AppSettings.Load().Remind && !_reminded &&
             DateTime.UtcNow >= ViewingCopy.RemindAt(sight) &&
             DateTime.UtcNow <= sight.EndUtc)
@@ -256,7 +256,7 @@ public sealed class MainPage : ContentPage
             return;
         }
 
-        // §8.19: the title is "Starlink train" and the words are the front
+        // The title is "Starlink train" and the words are the front
         // door's, even if the prediction change meanwhile.
         reminder.Schedule(when, "Starlink train", _session.Answer.Headline + ". " + _session.Answer.LookLine);
     }

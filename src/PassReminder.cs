@@ -1,7 +1,7 @@
 namespace StarLink;
 
 /// <summary>
-/// Schedules the one inside-worthy viewing's reminder (§8.19). This build raises
+/// Schedules the reminder for the one viewing worth going out for. This build raises
 /// no notification of its own; the in-app alert on the first page covers it.
 /// </summary>
 public class PassReminder

@@ -12,7 +12,7 @@ namespace StarLink;
 /// Rotates a big arrow toward the satellite with the highest elevation at the
 /// call time, as seen right now, and keeps the screen awake. A few degrees of
 /// magnetic variation are acceptable: the arrow is the tonight page, not the
-/// astronomy (§8.13).
+/// astronomy.
 /// </summary>
 public sealed class PointPage : ContentPage
 {
@@ -99,7 +99,7 @@ public sealed class PointPage : ContentPage
         _alive = true;
 
         // Not every device has a compass, and a denied or absent sensor must not
-        // stop the screen from working: the words are still on it (§8.13).
+        // stop the screen from working: the words are still on it.
         if (Compass.Default.IsSupported)
         {
             Compass.Default.ReadingChanged += OnCompass;

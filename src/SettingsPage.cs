@@ -115,7 +115,7 @@ public sealed class SettingsPage : ContentPage
             return;
         }
 
-        // §8.19: the question comes when its meaning is clear, not at launch.
+        // The question comes when its meaning is clear, not at launch.
         if (_remind.IsToggled)
         {
             try
