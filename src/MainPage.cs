@@ -300,10 +300,9 @@ public sealed class MainPage : ContentPage
         {
             return null;
         }
-        catch (Exception ex)
+        catch (Exception)
         {
             // Any other failure is also treated as no location.
-            _ = ex;
             return null;
         }
     }

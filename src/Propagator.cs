@@ -215,8 +215,7 @@ public static class Propagator
         seconds %= 86400.0;
         if (seconds < 0) seconds += 86400.0;
 
-        const double TAU = 2 * Math.PI;
         // For example 43200 seconds is half a turn, π radians.
-        return seconds / 86400.0 * TAU;
+        return seconds / 86400.0 * Math.Tau;
     }
 }

@@ -122,9 +122,9 @@ public sealed class SettingsPage : ContentPage
             {
                 await Permissions.RequestAsync<Permissions.PostNotifications>();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                _ = ex; // A refused permission just leaves the toggle without effect.
+                // A refused permission just leaves the toggle without effect.
             }
         }
 
