@@ -32,10 +32,10 @@ public static class SkyLoader
         var now = DateTime.UtcNow;
 
         var previous = await cache.ReadAsync(
-            "ll2-previous", "https://ll.thespacedevs.com/2.2.0/launch/previous/?search=Starlink&limit=5&mode=list",
+            "ll2-previous", Feeds.PreviousLaunches,
             cancellationToken, forceRefresh);
         var upcoming = await cache.ReadAsync(
-            "ll2-upcoming", "https://ll.thespacedevs.com/2.2.0/launch/upcoming/?search=Starlink&limit=4&mode=list",
+            "ll2-upcoming", Feeds.UpcomingLaunches,
             cancellationToken, forceRefresh);
 
         // The newest launch of the last days, and the next one to come.
@@ -185,8 +185,7 @@ public static class HttpFetch
     private static HttpClient Create()
     {
         var client = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
-        client.DefaultRequestHeaders.UserAgent.ParseAdd(
-            "telreVex-StarLink/1.0 (personal; one launch; cache 2h)");
+        client.DefaultRequestHeaders.UserAgent.ParseAdd(Feeds.UserAgent);
         return client;
     }
 
