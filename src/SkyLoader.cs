@@ -75,10 +75,10 @@ public static class SkyLoader
         bool              forceRefresh)
     {
         // A listing whose name yields no group returns null, the same as no launch at all.
-        if (listing is null || !LaunchNames.TryGroup(listing.Name, out var part, out var version)) return null;
+        if (listing is null || !LaunchNames.TryGroup(listing.Name, out var shell, out var number)) return null;
 
-        var display = LaunchNames.Display(part, version);
-        var file = LaunchNames.FileName(part, version);
+        var display = LaunchNames.Display(shell, number);
+        var file = LaunchNames.FileName(shell, number);
         var fetched = await cache.ReadAsync(
             file, Feeds.SupGpFile(file), cancellationToken, forceRefresh);
         var elements = fetched.Body is null
